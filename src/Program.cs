@@ -230,3 +230,56 @@ public class RelayClient : IDisposable
         PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.CamelCase
     };
 }
+
+// ── 启动入口：命令行参数 --host --sigPort --dataPort --id，标准输入读命令 ──────────
+public static class Program
+{
+    public static async Task Main(string[] args)
+    {
+        var cfg = new ConfigurationBuilder().AddCommandLine(args).Build();
+        using var client = new RelayClient(cfg["host"] ?? "localhost", int.Parse(cfg["sigPort"] ?? "9000"), int.Parse(cfg["dataPort"] ?? "9001"));
+        string? peer = null;
+        char role = 'S';
+        StreamWriter? tunnel = null;
+        client.OnRegistered += id => Console.WriteLine($"已注册，本机ID: {id}");
+        client.OnIncomingRequest += from => Console.WriteLine($"收到 {from} 的连接请求（accept {from} 接受 / deny {from} 拒绝）");
+        client.OnConnectionAccepted += (sessionId, relayPort) => _ = Task.Run(async () =>
+        {
+            Console.WriteLine($"连接已接受，会话 {sessionId}，中继端口 {relayPort}，正在建立隧道…");
+            try
+            {
+                var stream = await client.ConnectTunnelAsync(sessionId, role);
+                tunnel = new StreamWriter(stream) { AutoFlush = true };
+                Console.WriteLine("隧道已建立，用 send TEXT 发送");
+                using var reader = new StreamReader(stream);
+                string? line;
+                while ((line = await reader.ReadLineAsync()) != null) Console.WriteLine($"[{peer}] {line}");
+                Console.WriteLine("隧道已关闭");
+            }
+            catch (Exception ex) { Console.WriteLine("隧道错误: " + ex.Message); }
+        });
+        client.OnConnectionDenied += reason => Console.WriteLine($"连接被拒绝: {reason}");
+        client.OnPeerDisconnected += () => Console.WriteLine("对方已断开连接");
+        client.OnRelayDisconnected += reason => Console.WriteLine(reason);
+        await client.ConnectAsync(cfg["id"]);
+
+        string? input;
+        while ((input = Console.ReadLine()) != null && input.Trim() != "quit")
+        {
+            var parts = input.Trim().Split(' ', 2);
+            var arg = parts.Length > 1 ? parts[1].Trim() : "";
+            switch (parts[0])
+            {
+                case "connect": peer = arg; role = 'C'; await client.RequestConnectAsync(arg); break;
+                case "accept": peer = arg; role = 'S'; await client.AcceptAsync(arg); break;
+                case "deny": await client.DenyAsync(arg); break;
+                case "send":
+                    if (tunnel == null) Console.WriteLine("隧道尚未建立");
+                    else await tunnel.WriteLineAsync(arg);
+                    break;
+                default: Console.WriteLine("命令: connect ID | accept ID | deny ID | send TEXT | quit"); break;
+            }
+        }
+        await client.DisconnectAsync(peer);
+    }
+}
