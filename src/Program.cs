@@ -264,9 +264,9 @@ public static class Program
         await client.ConnectAsync(cfg["id"]);
 
         string? input;
-        while ((input = Console.ReadLine()) != null && input.Trim() != "quit")
+        while ((input = Console.ReadLine()?.Trim()) != null && input != "quit")
         {
-            var parts = input.Trim().Split(' ', 2);
+            var parts = input.Split(' ', 2);
             var arg = parts.Length > 1 ? parts[1].Trim() : "";
             switch (parts[0])
             {
