@@ -66,6 +66,7 @@ public class RelayClient : IDisposable
 
     public string? MyId { get; private set; }
     private CancellationTokenSource _cts = new();
+    private readonly SemaphoreSlim _sendLock = new(1, 1); // 心跳与用户调用可能同时发送，同一时刻只发一条
 
     public RelayClient(string host, int sigPort = 9000, int dataPort = 9001)
     {
@@ -209,7 +210,12 @@ public class RelayClient : IDisposable
         if (_ws?.State != System.Net.WebSockets.WebSocketState.Open) return;
         var json = JsonSerializer.Serialize(msg, _json);
         var bytes = System.Text.Encoding.UTF8.GetBytes(json);
-        await _ws.SendAsync(new ArraySegment<byte>(bytes), System.Net.WebSockets.WebSocketMessageType.Text, true, CancellationToken.None);
+        await _sendLock.WaitAsync();
+        try
+        {
+            await _ws.SendAsync(new ArraySegment<byte>(bytes), System.Net.WebSockets.WebSocketMessageType.Text, true, CancellationToken.None);
+        }
+        finally { _sendLock.Release(); }
     }
 
     private static async Task ReadExactAsync(Stream s, byte[] buf, int count)
