@@ -155,9 +155,19 @@ public class RelayClient : IDisposable
             {
                 var result = await _ws.ReceiveAsync(new ArraySegment<byte>(buf), _cts.Token);
                 if (result.MessageType == System.Net.WebSockets.WebSocketMessageType.Close) { break; }
-                var json = System.Text.Encoding.UTF8.GetString(buf, 0, result.Count);
-                var msg = JsonSerializer.Deserialize<SignalMessage>(json, _json);
-                HandleSignal(msg);
+                var count = result.Count;
+                while (!result.EndOfMessage && count < buf.Length)
+                {
+                    result = await _ws.ReceiveAsync(new ArraySegment<byte>(buf, count, buf.Length - count), _cts.Token);
+                    count += result.Count;
+                }
+                var json = System.Text.Encoding.UTF8.GetString(buf, 0, count);
+                try
+                {
+                    var msg = JsonSerializer.Deserialize<SignalMessage>(json, _json);
+                    HandleSignal(msg);
+                }
+                catch { } // 单条消息有误或事件处理出错：跳过这条，继续接收
             }
             catch (OperationCanceledException) { break; }
             catch { break; }
