@@ -78,6 +78,8 @@ public class RelayClient : IDisposable
     /// <summary>连接到信令服务器，可选指定ID</summary>
     public async Task ConnectAsync(string? preferredId = null)
     {
+        Dispose(); // 重连时先结束上一次的循环并释放旧连接与取消源
+        _cts.Dispose();
         _ws = new System.Net.WebSockets.ClientWebSocket();
         _cts = new CancellationTokenSource();
         var uri = new Uri($"ws://{_host}:{_sigPort}/");
