@@ -166,7 +166,7 @@ public class RelayClient : IDisposable
                 var json = System.Text.Encoding.UTF8.GetString(buf, 0, count);
                 try
                 {
-                    var msg = JsonSerializer.Deserialize<SignalMessage>(json, _json);
+                    var msg = JsonSerializer.Deserialize<SignalMessage>(json, _jsonOptions);
                     HandleSignal(msg);
                 }
                 catch { } // 单条消息有误或事件处理出错：跳过这条，继续接收
@@ -189,7 +189,7 @@ public class RelayClient : IDisposable
                 OnIncomingRequest?.Invoke(msg.From!);
                 break;
             case "relay_info":
-                var ri = JsonSerializer.Deserialize<RelayInfo>(msg.Payload!, _json)!;
+                var ri = JsonSerializer.Deserialize<RelayInfo>(msg.Payload!, _jsonOptions)!;
                 OnConnectionAccepted?.Invoke(ri.SessionId, ri.RelayPort);
                 break;
             case "connect_deny":
@@ -220,7 +220,7 @@ public class RelayClient : IDisposable
     private async Task SendAsync(SignalMessage msg)
     {
         if (_ws?.State != System.Net.WebSockets.WebSocketState.Open) return;
-        var json = JsonSerializer.Serialize(msg, _json);
+        var json = JsonSerializer.Serialize(msg, _jsonOptions);
         var bytes = System.Text.Encoding.UTF8.GetBytes(json);
         await _sendLock.WaitAsync();
         try
@@ -242,7 +242,7 @@ public class RelayClient : IDisposable
         _ws?.Dispose();
     }
 
-    private static readonly System.Text.Json.JsonSerializerOptions _json = new()
+    private static readonly System.Text.Json.JsonSerializerOptions _jsonOptions = new()
     {
         PropertyNameCaseInsensitive = true,
         PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.CamelCase
