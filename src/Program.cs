@@ -117,12 +117,12 @@ public class RelayClient : IDisposable
                 var stream = tcp.GetStream();
                 var handshake = new byte[13];
                 var sidBytes = System.Text.Encoding.ASCII.GetBytes(sessionId.PadRight(12)[..12]);
-                Array.Copy(sidBytes, handshake, 12);
+                Array.Copy(sidBytes, handshake, sidBytes.Length);
                 handshake[12] = (byte)role;
-                await stream.WriteAsync(handshake, 0, 13);
+                await stream.WriteAsync(handshake, 0, handshake.Length);
                 await stream.FlushAsync();
                 var ready = new byte[1];
-                await ReadExactAsync(stream, ready, 1);
+                await ReadExactAsync(stream, ready, ready.Length);
                 if (ready[0] == 0xFF) return stream;
                 throw new Exception($"服务器返回错误信号 0x{ready[0]:X2}（session 不存在或超时）");
             }
